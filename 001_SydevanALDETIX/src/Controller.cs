@@ -933,7 +933,7 @@ MessageBox.Show(""Data ="" + data );
                 IEnumerable<String> fileNames = Directory.EnumerateFiles(this.FunctionsPath).Select(fn => fn);
                 foreach (String fileName in fileNames)
                     this.FunctionCompilerErrors.Add(fileName, new Collection<System.CodeDom.Compiler.CompilerError>());
-                System.CodeDom.Compiler.CompilerResults cr = Compiler.Compile(fileNames.ToArray());
+                System.CodeDom.Compiler.CompilerResults cr = Compiler.Compile(fileNames.ToArray(), null);
                 if (cr.Errors.HasErrors)
                 {
                     foreach (System.CodeDom.Compiler.CompilerError error in cr.Errors)

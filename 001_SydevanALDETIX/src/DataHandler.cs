@@ -566,7 +566,7 @@ namespace Sydevan.ALDETIX
         {
             try
             {
-                ((IDynamicBase)Action).M = ruleMatch;
+                ((IDynamicBase)Action).RuleMatch = ruleMatch;
                 ((IAction)Action).Action();
             }
             catch (Exception e)

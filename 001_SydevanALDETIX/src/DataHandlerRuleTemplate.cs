@@ -15,7 +15,7 @@ namespace Sydevan.ALDETIX
     /// </summary>
     public class DataHandlerRuleTemplate : INotifyPropertyChanged
     {   
-        public int maxNumDataHandlers { get { return PelvoTo.ProductLicenseActivation.Default["DataHandler"].ValueAsInt; } }
+        public int maxNumDataHandlers { get { return Sydevan.SydevanLibrary.PelvoTo.ProductLicenseActivation.Default["DataHandler"].ValueAsInt; } }
         /// <summary>
         /// Static and never reset here, so it counts every TryCompile call that reached the licence
         /// check in this process, not just the current configuration.

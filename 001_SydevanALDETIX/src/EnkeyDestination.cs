@@ -57,7 +57,8 @@ namespace Sydevan.ALDETIX
         {
             get
             {
-                return ParseFullSerialNumber(SendReceiveData(BuildDevicesInfoRequest()));
+                // The devices request is sent as it is, not wrapped in a command envelope.
+                return ParseFullSerialNumber(base.SendReceiveData(BuildDevicesInfoRequest()));
             }
         }
         
@@ -175,7 +176,7 @@ namespace Sydevan.ALDETIX
                     switch (nodeBusy.InnerText)
                     {
                         case "0":
-                            success = bool.Parse(xmlDocument.SelectSingleNode(@"//info/fault").InnerText);
+                            success = !bool.Parse(xmlDocument.SelectSingleNode(@"//info/fault").InnerText);
                             commandCompleted = true;
                             break;
                         case "1":

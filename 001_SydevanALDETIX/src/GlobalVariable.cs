@@ -331,7 +331,7 @@ namespace Sydevan.ALDETIX
         {
             if (IONumberDict.Keys.Contains(this.Type))
             {
-                int maxNumberForGlobalVariableType = (int)PelvoTo.ProductLicenseActivation.Default[this.Type];
+                int maxNumberForGlobalVariableType = (int)Sydevan.SydevanLibrary.PelvoTo.ProductLicenseActivation.Default[this.Type];
                 IONumberDict[this.Type]++;
                 if (IONumberDict[this.Type] > maxNumberForGlobalVariableType)
                     throw new Exception(String.Format(Sydevan.ALDETIX.Properties.Resources.MaxNumModuleExceeded, this.Type, maxNumberForGlobalVariableType));
