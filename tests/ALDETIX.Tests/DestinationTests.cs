@@ -7,7 +7,6 @@ using System.Net;
 using System.Net.Sockets;
 using System.Text;
 using System.Threading;
-using System.Threading.Tasks;
 using Stubs.Devices;
 using Sydevan.ALDETIX.Properties;
 using Xunit;
@@ -196,11 +195,12 @@ namespace Sydevan.ALDETIX.Tests
             ((IDataDestination)Create("FileDestination", path + ";Append;utf-8")).SendMultiData("+", 1);
             Assert.Equal("new+1", File.ReadAllText(path));
 
-            var waiting = Task.Run(() => ((IDataDestination)Create("FileDestination", path + ";Wait;utf-8")).SendData("after"));
-            Assert.False(waiting.Wait(1500));
+            var waiting = new Thread(() => ((IDataDestination)Create("FileDestination", path + ";Wait;utf-8")).SendData("after")) { IsBackground = true };
+            waiting.Start();
+            Assert.False(waiting.Join(1500));
             Assert.Equal("new+1", File.ReadAllText(path));
             File.Delete(path);
-            Assert.True(waiting.Wait(5000));
+            Assert.True(waiting.Join(5000));
             Assert.Equal("after", File.ReadAllText(path));
         }
     }
