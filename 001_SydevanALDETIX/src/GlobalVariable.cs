@@ -38,8 +38,7 @@ namespace Sydevan.ALDETIX
         public const string gvt_EnkeyLight = "EnkeyLight";
         public const string gvt_SerialPort = "SerialPort";
         /// <summary>
-        /// Both "SqlSource" and "SQLSource" exist; CreateInstance only builds "SQLSource", while
-        /// the licence table and IsOfTypeSqlSource use "SqlSource".
+        /// The type CreateInstance builds; the licence table counts it as "SqlSource".
         /// </summary>
         public const string gvt_SQLSource = "SQLSource";
         public const string gvt_SQLDestination = "SQLDestination";
@@ -329,12 +328,13 @@ namespace Sydevan.ALDETIX
         /// </summary>
         public void CheckMaxNumberExceeded()
         {
-            if (IONumberDict.Keys.Contains(this.Type))
+            string module = Type == gvt_SQLSource ? gvt_SqlSource : Type == gvt_SQLDestination ? gvt_SqlDestination : Type;
+            if (IONumberDict.Keys.Contains(module))
             {
-                int maxNumberForGlobalVariableType = (int)Sydevan.SydevanLibrary.PelvoTo.ProductLicenseActivation.Default[this.Type];
-                IONumberDict[this.Type]++;
-                if (IONumberDict[this.Type] > maxNumberForGlobalVariableType)
-                    throw new Exception(String.Format(Sydevan.ALDETIX.Properties.Resources.MaxNumModuleExceeded, this.Type, maxNumberForGlobalVariableType));
+                int maxNumberForGlobalVariableType = (int)Sydevan.SydevanLibrary.PelvoTo.ProductLicenseActivation.Default[module];
+                IONumberDict[module]++;
+                if (IONumberDict[module] > maxNumberForGlobalVariableType)
+                    throw new Exception(String.Format(Sydevan.ALDETIX.Properties.Resources.MaxNumModuleExceeded, module, maxNumberForGlobalVariableType));
             }
         }
 

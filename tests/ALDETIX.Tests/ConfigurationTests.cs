@@ -162,6 +162,8 @@ namespace Sydevan.ALDETIX.Tests
 
             var exceeded = Assert.Throws<Exception>(() => new GlobalVariable("D", "FileDestination", "x").CheckMaxNumberExceeded());
             Assert.Equal(string.Format(Resources.MaxNumModuleExceeded, "FileDestination", 0), exceeded.Message);
+            var sql = Assert.Throws<Exception>(() => new GlobalVariable("Q", "SQLSource", "x").CheckMaxNumberExceeded());
+            Assert.Equal(string.Format(Resources.MaxNumModuleExceeded, "SqlSource", 0), sql.Message);
             new GlobalVariable("V", "String", "x").CheckMaxNumberExceeded();
         }
     }
