@@ -197,12 +197,11 @@ namespace Sydevan.ALDETIX
             }
             finally
             {
-                // The restart passes only the executable path, so a /ProgramData argument is not
-                // carried over.
+                // The restart passes the original arguments on, quoted, so /ProgramData is kept.
                 if (RestartOnShutDown)
                 {
                     //Restart ALDETIX
-                    System.Diagnostics.Process.Start(Environment.GetCommandLineArgs()[0]);
+                    System.Diagnostics.Process.Start(Environment.GetCommandLineArgs()[0], string.Join(" ", Environment.GetCommandLineArgs().Skip(1).Select(a => "\"" + a + "\"")));
                 }
             }
         }

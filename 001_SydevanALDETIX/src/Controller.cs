@@ -382,6 +382,7 @@ namespace Sydevan.ALDETIX
             // templates compile against G and DynamicAssembly. Sources are built last because they
             // look up both G and the template dictionary.
             IntializeGlobalVariableTypes();
+            CreateDirectory(this.DataLoggingPath);
             // Depends on ReadConfiguration
             InitializeG();
 
@@ -787,7 +788,7 @@ namespace Sydevan.ALDETIX
 @"
 <DataHandlerRuleTemplates>
   <DataHandlerRuleTemplate>
-    <DataHandlerName>test</DataHandlerName>
+    <DataHandlerName>ShowData</DataHandlerName>
     <RegEx>G[""REG_ALL""]</RegEx>
     <Action>string data = R[""data""].ToString().Trim();
 MessageBox.Show(""Data ="" + data );

@@ -33,7 +33,7 @@ namespace Sydevan.ALDETIX
     <DataLoggingRetentionDays>7</DataLoggingRetentionDays>
     <AutoStart>True</AutoStart>
     <MaxTCPServerSourceConnections>5</MaxTCPServerSourceConnections>
-    <MaxNumMonitoringDataLoggings>50</MaxNumMonitoringDataLoggings>
+    <MaxNumDataHandlingsInMemory>50</MaxNumDataHandlingsInMemory>
     <LicenseFilePath></LicenseFilePath>
     <ProductLicense></ProductLicense>
     <UICultureCode>en</UICultureCode>

@@ -62,6 +62,7 @@ namespace Sydevan.ALDETIX.Tests
             string folder = NewSettingsFolder();
             var defaults = new XMLSettings(Path.Combine(folder, "missing.xml"));
             Assert.Equal(1000, defaults.GetSetting("System/DataHandlerBufferSize", 0));
+            Assert.Equal(50, defaults.GetSetting("System/MaxNumDataHandlingsInMemory", 100));
             Assert.Equal(30, defaults.GetSetting("System/Unknown", 30));
 
             string settingsFile = Path.Combine(folder, "Settings.xml");

@@ -494,7 +494,7 @@ namespace Sydevan.ALDETIX
 
             List<DataHandling> filteredDataHandlings = new List<DataHandling>();
 
-            foreach (FileInfo fi in Directory.EnumerateFiles(controller.DataLoggingPath, fileNameBase+ "*.log").Select(fn => new FileInfo(fn)).Where(fi =>
+            foreach (FileInfo fi in Directory.EnumerateFiles(controller.DataLoggingPath, FileDataLogger.ToValidFileName(fileNameBase) + " *.log").Select(fn => new FileInfo(fn)).Where(fi =>
                             FileDataLogger.ParseFileNameDate(fi.Name) >= fromFilterDate && 
                             FileDataLogger.ParseFileNameDate(fi.Name) <= toFilterDate)
                     )
