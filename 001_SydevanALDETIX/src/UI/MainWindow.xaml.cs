@@ -786,6 +786,8 @@ namespace Sydevan.ALDETIX
         {
              try
              {
+                 if (!FunctionVM.CanDelete)
+                     return;
                  // After a refresh the same index is selected again, so the next file in the list
                  // takes the deleted file's place.
                  int index = dgFunctionFiles.SelectedIndex;
