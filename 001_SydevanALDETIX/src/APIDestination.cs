@@ -20,10 +20,13 @@ namespace Sydevan.ALDETIX
 
         public void SendMultiData(params object[] datas)
         {
-            // Each value is sent as its own command, without the lock used by SendData.
-            foreach (var data in datas)
+            // Each value is sent as its own command, under the same lock as SendData.
+            lock (thisLock)
             {
-                cowin_cmd(data.ToString());
+                foreach (var data in datas)
+                {
+                    cowin_cmd(data.ToString());
+                }
             }
         }
 

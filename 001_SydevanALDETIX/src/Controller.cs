@@ -658,7 +658,7 @@ namespace Sydevan.ALDETIX
             // The checks below can each overwrite sht.Error, so only the last failure found
             // (logger, then data handler, then source) is kept as the message. Any of them still
             // marks the template as failed.
-            if ((sourceName == null) || !G.ContainsKey(sourceName))
+            if ((sourceName == null) || !(G.ContainsKey(sourceName) && G[sourceName] is ISource))
                 sht.Error = String.Format(Sydevan.ALDETIX.Properties.Resources.X0NotFoundX1, "Source", sourceName);
             else
             {
@@ -668,7 +668,7 @@ namespace Sydevan.ALDETIX
             }
             if ((dataHandlerName == null) || !this.DataHandlingTemplatesDictionary.ContainsKey(dataHandlerName))
                 sht.Error = String.Format(Sydevan.ALDETIX.Properties.Resources.X0NotFoundX1, "Datahandler", dataHandlerName);
-            if (!String.IsNullOrEmpty(loggerName) && !G.ContainsKey(loggerName))
+            if (!String.IsNullOrEmpty(loggerName) && !(G.ContainsKey(loggerName) && G[loggerName] is Logger))
                 sht.Error = String.Format(Sydevan.ALDETIX.Properties.Resources.X0NotFoundX1, "Logger", loggerName);
             if (!sht.HasError)
             {
@@ -866,6 +866,8 @@ MessageBox.Show(""Data ="" + data );
 
         public void Dispose()
         {
+            WaitToStart?.Dispose();
+            deleteDataLogsTimer?.Dispose();
             // Every object held in G that implements IDisposable is disposed, which covers
             // sources, serial ports and loggers. A failure is shown in a message box and the loop
             // goes on, so one bad object does not keep the rest open.

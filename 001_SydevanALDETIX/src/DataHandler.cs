@@ -460,6 +460,7 @@ namespace Sydevan.ALDETIX
 
         public void Dispose()
         {
+            this.Source.DataReceived -= HandleData;
             if (this.FileDataLogger != null)
             {
                 this.FileDataLogger.Dispose();
@@ -550,8 +551,9 @@ namespace Sydevan.ALDETIX
                 OnMatchFound(ruleMatch);
 
                 // Repeats until no further match, so one chunk can give several matches for one
-                // rule.
-                match = RegEx.Match(bufferWindow.Data, RelativeMatchStartPostion(bufferWindow.BeginPosition));
+                // rule. After an empty match NextMatch moves on one character, so it cannot match
+                // at the same index again.
+                match = (match.Length == 0) ? match.NextMatch() : RegEx.Match(bufferWindow.Data, RelativeMatchStartPostion(bufferWindow.BeginPosition));
             }
         }
 

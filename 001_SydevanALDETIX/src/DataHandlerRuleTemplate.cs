@@ -77,6 +77,7 @@ namespace Sydevan.ALDETIX
                     // dictionary, so its text can depend on global variables.
                     RegExCompiled = Compiler.EvaluateRegEx(this.RegEx, G, dynamicAssembly);
                     ActionCompiled = Compiler.CompileAction(this.Action, dynamicAssembly);
+                    this.Error = null;
                     return true;
                 }
                 catch (Exception e)

@@ -163,6 +163,7 @@ namespace Sydevan.ALDETIX
         /// </summary>
         public void Dispose()
         {
+            archiveTimer.Dispose();
             PerformArchivation();
         }
     }

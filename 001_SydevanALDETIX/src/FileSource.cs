@@ -14,6 +14,7 @@ namespace Sydevan.ALDETIX
         private int FileProcessMode = 0;
         private bool autoDeleteFile = false;
         System.Timers.Timer timer;
+        bool started;
         Encoding encoding;
         string name;
 
@@ -66,11 +67,13 @@ namespace Sydevan.ALDETIX
 
         public void Start()
         {
+            this.started = true;
             this.timer.Start();
         }
 
         public void Stop()
         {
+            this.started = false;
             this.timer.Stop();
         }
 
@@ -114,7 +117,9 @@ namespace Sydevan.ALDETIX
                     }
                 }
                 
-                this.timer.Start();
+                // A Stop during the scan is kept: the timer is restarted only while started.
+                if (this.started)
+                    this.timer.Start();
             }
             catch (Exception ex)
             {

@@ -203,9 +203,9 @@ namespace Sydevan.ALDETIX
                         port.DataBits = len > 3 && !string.IsNullOrEmpty(values[3]) ? int.Parse(values[3]) : 8;
                         port.StopBits = len > 4 && !string.IsNullOrEmpty(values[4]) ? (StopBits)Enum.Parse(typeof(StopBits), values[4], true) : StopBits.One;
 
-                        // The encoding field is only read when given, so it has no default and the
-                        // port's own encoding stays.
-                        if (len > 5)
+                        // The encoding field is only read when given and not empty, so it has no
+                        // default and the port's own encoding stays.
+                        if (len > 5 && !string.IsNullOrEmpty(values[5]))
                         {
                             port.Encoding = Encoding.GetEncoding(values[5]);
                         }

@@ -14,8 +14,8 @@ namespace Sydevan.ALDETIX
             this.Value = value;
         }
 
-        private string Value { get; set; }
-        private GlobalVariableField Field { get; set; }
+        public string Value { get; set; }
+        public GlobalVariableField Field { get; set; }
     }
 
     public class GlobalVariableField

@@ -15,6 +15,7 @@ namespace Sydevan.ALDETIX
         public string SelectQuery { get; set; }
         public TimeSpan Interval { get; set; }
         System.Timers.Timer timer;
+        bool started;
         string name;
 
         public SQLSource(string connectionString, string selectQuery, string interval, string name)
@@ -65,6 +66,7 @@ namespace Sydevan.ALDETIX
         {
             if (this.timer != null)
             {
+                this.started = true;
                 this.timer.Start();
             }
         }
@@ -73,6 +75,7 @@ namespace Sydevan.ALDETIX
         {
             if (this.timer != null)
             {
+                this.started = false;
                 this.timer.Stop();
             }
         }
@@ -109,8 +112,10 @@ namespace Sydevan.ALDETIX
                         }
                     }
                 }
-                // Only restarted on success; after an exception the source stays stopped.
-                this.timer.Start();
+                // Only restarted on success and while started, so a Stop during the query is kept;
+                // after an exception the source stays stopped.
+                if (this.started)
+                    this.timer.Start();
             }
             catch (Exception ex)
             {

@@ -35,8 +35,8 @@ namespace Sydevan.ALDETIX
             {
                 return TimeSpan.Parse(s, System.Globalization.CultureInfo.InvariantCulture);
             }
-            // Text without a colon is read as seconds, e.g. "5" becomes "0:0:5", five seconds.
-            return TimeSpan.Parse("0:0:" + s, System.Globalization.CultureInfo.InvariantCulture);
+            // Text without a colon is read as seconds, e.g. "5" is five seconds and "90" is ninety.
+            return TimeSpan.FromSeconds(double.Parse(s, System.Globalization.CultureInfo.InvariantCulture));
         }
 
         /// <summary>

@@ -98,9 +98,12 @@ namespace Sydevan.ALDETIX
         {
             if (listenThread != null)
             {
-                // A copy is iterated because clients remove themselves from the collection as they
-                // close.
-                clientSources.ToList().ForEach(delegate(TCPIPClientSource s) { s.Stop(); });
+                // A copy, taken under the lock that registration uses, is iterated because clients
+                // remove themselves from the collection as they close.
+                List<TCPIPClientSource> clients;
+                lock (clientSources)
+                    clients = clientSources.ToList();
+                clients.ForEach(delegate(TCPIPClientSource s) { s.Stop(); });
                 // Stopping the listener makes AcceptTcpClient throw, which ends the listen loop.
                 listener.Stop();
             }

@@ -119,6 +119,8 @@ namespace Sydevan.ALDETIX
             // If already connected then return
             if (tcpClient != null && tcpClient.Connected == true)
                 return;
+            // A client that lost its connection is closed before it is replaced.
+            Close();
             tcpClient = new TcpClient();
             tcpClient.Connect(remoteEndPoint);        
         }

@@ -27,8 +27,8 @@ namespace Sydevan.ALDETIX
         }
 
         /// <summary>
-        /// An existing file must already contain a rootName element. Only the first one, at any
-        /// depth, is replaced and the rest of the file is kept.
+        /// In an existing file only the first rootName element, at any depth, is replaced, or the
+        /// list is appended to the document element when there is none; the rest is kept.
         /// </summary>
         public static void ToXMLFile<T>(this List<T> list, string rootName, string filePath)
         {
@@ -44,7 +44,10 @@ namespace Sydevan.ALDETIX
                 XmlNode oldNode = xdoc.SelectSingleNode("//" + rootName);
                 XmlNode newNode = xdoc.CreateDocumentFragment();
                 newNode.InnerXml = list.ToXml(rootName);
-                oldNode.ParentNode.ReplaceChild(newNode, oldNode);
+                if (oldNode == null)
+                    xdoc.DocumentElement.AppendChild(newNode);
+                else
+                    oldNode.ParentNode.ReplaceChild(newNode, oldNode);
                 xdoc.Save(file.FullName);
                 return;
             }

@@ -115,6 +115,16 @@ namespace Sydevan.ALDETIX.Tests
             Assert.Equal("us-ascii", tcp.DataEncoding.WebName);
         }
 
+        [Fact]
+        public void SqlSourceReadsAnIntervalWithoutColonAsSeconds()
+        {
+            var G = new GlobalVariableDictionary();
+            G["DB"] = "Data Source=127.0.0.1";
+
+            Assert.Equal(TimeSpan.FromSeconds(90), ((SQLSource)Create("SQLSource", "DB;SELECT 1;90", G)).Interval);
+            Assert.Equal(TimeSpan.FromMinutes(2), ((SQLSource)Create("SQLSource", "DB;SELECT 1;0:2:0", G)).Interval);
+        }
+
         static System.Text.Encoding Encoding(string name)
         {
             return System.Text.Encoding.GetEncoding(name);

@@ -41,6 +41,31 @@ namespace Sydevan.ALDETIX.Tests
         }
 
         [Fact]
+        public void PatternMatchingEmptyTextMovesOnAfterEachEmptyMatch()
+        {
+            var G = new GlobalVariableDictionary();
+            var R = new RegExVariableDictionary();
+            var rule = CreateRule(G, R, @"@""(?<data>\w*)""", @"M.LogActionOutput(""out"", R[""data""].ToString())");
+
+            var matches = new BoundedMatches();
+            rule.TryMatch(new DataWindow(0, "ab cd"), R, matches);
+
+            Assert.Equal(new[] { "ab", "", "cd", "" }, matches.Select(m => m.MatchWindow.Data));
+        }
+
+        /// <summary>
+        /// Fails the test, instead of hanging it, when a rule keeps matching the same text.
+        /// </summary>
+        sealed class BoundedMatches : System.Collections.ObjectModel.Collection<DataHandlerRuleMatch>
+        {
+            protected override void InsertItem(int index, DataHandlerRuleMatch item)
+            {
+                Assert.True(Count < 10, "the rule keeps matching at the same index");
+                base.InsertItem(index, item);
+            }
+        }
+
+        [Fact]
         public void ThrowingActionMarksOnlyItsOwnMatch()
         {
             var G = new GlobalVariableDictionary();

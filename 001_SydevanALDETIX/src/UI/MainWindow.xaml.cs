@@ -561,7 +561,7 @@ namespace Sydevan.ALDETIX
         /// </summary>
         private void btnManualReplay_Click(object sender, RoutedEventArgs e)
         {
-            if (dgDataHandlersLogging.SelectedItems.Count > 0)
+            if (dgDataHandlersLogging.SelectedItems.Count > 0 && dgDataHandlingsLogging.SelectedItems.Count > 0)
             {
                 DataHandler dh = (DataHandler)dgDataHandlersLogging.SelectedItem;
                 dh.Reset();
@@ -588,7 +588,8 @@ namespace Sydevan.ALDETIX
 
         private void btnForceLog_Click(object sender, RoutedEventArgs e)
         {
-            ((DataHandler)dgDataHandlersLogging.SelectedItem).FileDataLogger.PerformArchivation();
+            // Nothing is archived while no handler, or one without a logger, is selected.
+            (dgDataHandlersLogging.SelectedItem as DataHandler)?.FileDataLogger?.PerformArchivation();
             // Reloads afterwards so that data written by the archiving shows up in the list.
             SetDgDataHandlersLoggingItemsSourceAndSelectionView();
         }
@@ -733,8 +734,9 @@ namespace Sydevan.ALDETIX
                 string filePath = Path.Combine(controller.FunctionsPath, fileName);
                 try
                 {
-                    //create a writer and open the file
-                    using (StreamWriter tw = File.CreateText(filePath))
+                    // CreateNew throws if the file exists, so an existing function is never
+                    // overwritten, and the error is shown.
+                    using (StreamWriter tw = new StreamWriter(new FileStream(filePath, FileMode.CreateNew)))
                     {
                         string template = Properties.Resources.FunctionTemplate;
                         tw.Write(template.Replace("FunctionTemplate", newFunctionName));
@@ -810,8 +812,11 @@ namespace Sydevan.ALDETIX
         private void mnuRenameFile_Click(object sender, RoutedEventArgs e)
         {
             FileInfo fi = dgFunctionFiles.SelectedItem as FileInfo;
-            // The name is the part before the first ".cs".
-            string oldFunctionName = fi.Name.Substring(0, fi.Name.IndexOf(".cs"));
+            if (fi == null)
+                return;
+            // The name is the part before the first ".cs", or the whole name when it has none.
+            int csIndex = fi.Name.IndexOf(".cs");
+            string oldFunctionName = (csIndex < 0) ? fi.Name : fi.Name.Substring(0, csIndex);
             string newFunctionName = (Microsoft.VisualBasic.Interaction.InputBox(Properties.Resources.EnterFunctionName, Properties.Resources.RenameFile,  oldFunctionName)).Trim();
             if (!string.IsNullOrWhiteSpace(newFunctionName) && newFunctionName != oldFunctionName)
             {
