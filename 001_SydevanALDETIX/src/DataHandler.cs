@@ -378,8 +378,8 @@ namespace Sydevan.ALDETIX
                 // Advances only past the smallest latest match end among all rules, so data a
                 // lagging rule may still need is kept; a rule that has never matched gives -1, and
                 // then nothing is dropped.
-                int defendPos = 1 + this.Rules.Min(r => r.LatestMatchEndPosition);
-                MoveBufferWindowForward(defendPos);
+                int newBufferBeginPosition = 1 + this.Rules.Min(r => r.LatestMatchEndPosition);
+                MoveBufferWindowForward(newBufferBeginPosition);
             }
             return matchEvents;
         }

@@ -55,8 +55,8 @@ namespace Sydevan.ALDETIX
                 IEnumerable<DataHandling> toArchive = this.dataHandlings.Where(IsBeyondRetentionTime);
                 // Of the rest, the newest maxNumDataHandlings are kept and older surplus entries
                 // are archived; this assumes the collection is in insertion order.
-                IEnumerable<DataHandling> okeyDokey = this.dataHandlings.Except(toArchive).Reverse().Skip(maxNumDataHandlings);
-                return toArchive.Union(okeyDokey);
+                IEnumerable<DataHandling> surplus = this.dataHandlings.Except(toArchive).Reverse().Skip(maxNumDataHandlings);
+                return toArchive.Union(surplus);
             }
         }
 

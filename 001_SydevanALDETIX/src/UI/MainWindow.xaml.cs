@@ -997,9 +997,9 @@ namespace Sydevan.ALDETIX
 
         private void ShowPelvoTo()
         {
-            Window aiw = new Sydevan.SydevanLibrary.PelvoTo.UI.PelvoToWindow(new Sydevan.SydevanLibrary.PelvoTo.PelvoTo(Sydevan.SydevanLibrary.PelvoTo.ProductLicenseActivation.Default));
-            aiw.Owner = this;
-            aiw.ShowDialog();
+            Window aboutWindow = new Sydevan.SydevanLibrary.PelvoTo.UI.PelvoToWindow(new Sydevan.SydevanLibrary.PelvoTo.PelvoTo(Sydevan.SydevanLibrary.PelvoTo.ProductLicenseActivation.Default));
+            aboutWindow.Owner = this;
+            aboutWindow.ShowDialog();
         }
 
         private void licenseStatusIndicator_MouseDoubleClick(object sender, MouseButtonEventArgs e)
