@@ -141,7 +141,6 @@ namespace Sydevan.ALDETIX
                 return 0;
             }
             int copies = 0;
-            System.IO.FileInfo file;
             var dirinfo = new System.IO.DirectoryInfo(srcpath);
             foreach (System.IO.FileInfo fT in dirinfo.GetFiles())
             {
@@ -154,11 +153,10 @@ namespace Sydevan.ALDETIX
                 }
                 if (shouldCopy)
                 {
-                    file = new System.IO.FileInfo(fT.FullName);
-                    string destpath2 = System.IO.Path.Combine(destpath, file.Name);
+                    string destpath2 = System.IO.Path.Combine(destpath, fT.Name);
                     try
                     {
-                        file.CopyTo(destpath2); copies++;
+                        fT.CopyTo(destpath2); copies++;
                     }
                     catch (Exception) { }
                 }

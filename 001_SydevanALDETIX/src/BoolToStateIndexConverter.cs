@@ -9,7 +9,7 @@ namespace Sydevan.ALDETIX
         public object Convert(object value, Type targetType, object parameter, CultureInfo culture)
         {
             // True maps to state index 1 and false to 3; a non-bool value throws on the cast.
-            return (((bool)value)) ? 1 : 3;
+            return ((bool)value) ? 1 : 3;
         }
 
         public object ConvertBack(object value, Type targetType, object parameter, CultureInfo culture)

@@ -78,7 +78,7 @@ namespace Sydevan.ALDETIX
         {
             // Replies go out through the same port instance, and a new destination is created on
             // every access.
-            get { return new ComDestination(this.Com, this.Name) as IDataDestination; }
+            get { return new ComDestination(this.Com, this.Name); }
         }
 
         public override string ToString()

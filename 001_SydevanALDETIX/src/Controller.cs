@@ -933,7 +933,7 @@ MessageBox.Show(""Data ="" + data );
                 // File names are case-insensitive keys, so compiler errors whose FileName differs
                 // only in case from the enumerated path still find their list.
                 this.FunctionCompilerErrors = new Dictionary<string, ICollection<System.CodeDom.Compiler.CompilerError>>(StringComparer.InvariantCultureIgnoreCase);
-                IEnumerable<String> fileNames = Directory.EnumerateFiles(this.FunctionsPath).Select(fn => fn);
+                IEnumerable<String> fileNames = Directory.EnumerateFiles(this.FunctionsPath);
                 foreach (String fileName in fileNames)
                     this.FunctionCompilerErrors.Add(fileName, new Collection<System.CodeDom.Compiler.CompilerError>());
                 System.CodeDom.Compiler.CompilerResults cr = Compiler.Compile(fileNames.ToArray(), null);

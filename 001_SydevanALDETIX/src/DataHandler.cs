@@ -155,7 +155,7 @@ namespace Sydevan.ALDETIX
             this.Rules = new List<DataHandlerRule>();
             // Only enabled rule templates get a rule, and each one gets its own compiled action
             // instance sharing G, R and the source.
-            List<DataHandlerRuleTemplate> list = dataHandlerTemplate.DataHandlerRuleTemplates.Where<DataHandlerRuleTemplate>(rt => rt.Enable).ToList<DataHandlerRuleTemplate>();
+            List<DataHandlerRuleTemplate> list = dataHandlerTemplate.DataHandlerRuleTemplates.Where(rt => rt.Enable).ToList();
             foreach (DataHandlerRuleTemplate o in list)
             {
                 IAction action = (IAction)Compiler.InstanciateDynamicClass(o.ActionCompiled, G, R, this.Source);
@@ -274,7 +274,7 @@ namespace Sydevan.ALDETIX
                     var txt = new StringBuilder();
                     this.dataHandlings.ToList().ForEach(dh =>
                     {
-                        txt.Append(dh.DataWindow.Data); return;
+                        txt.Append(dh.DataWindow.Data);
                     });
                     // Concatenates the data of the retained handlings, starting at the position of
                     // the oldest one.
@@ -569,7 +569,7 @@ namespace Sydevan.ALDETIX
             try
             {
                 ((IDynamicBase)Action).RuleMatch = ruleMatch;
-                ((IAction)Action).Action();
+                Action.Action();
             }
             catch (Exception e)
             {

@@ -11,7 +11,7 @@ namespace Sydevan.ALDETIX
             this.InitializeComponent();
             // The window binds directly to the value passed in, so edits act on the caller's
             // object.
-            this.DataContext = value; ;
+            this.DataContext = value;
             
         }
     }

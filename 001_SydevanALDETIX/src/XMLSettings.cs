@@ -1,6 +1,5 @@
 using System;
 using System.Xml;
-using Sydevan.ALDETIX;
 
 namespace Sydevan.ALDETIX
 {

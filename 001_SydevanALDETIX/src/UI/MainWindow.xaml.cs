@@ -227,8 +227,7 @@ namespace Sydevan.ALDETIX
             {
                 // Escape codes are parsed only on this path. The send-before-caret and send-next
                 // buttons pass the raw text.
-                string dummy = StringUtilities.ParseEscapeCode(txtManual.Text);
-                dh.HandleData(dummy);
+                dh.HandleData(StringUtilities.ParseEscapeCode(txtManual.Text));
             }
         }
 
