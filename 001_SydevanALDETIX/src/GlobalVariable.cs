@@ -288,7 +288,7 @@ namespace Sydevan.ALDETIX
                         globalVariable = new TCPIPServerSource(int.Parse(values[0]), controller.XmlSettings.GetSetting("System/MaxTCPServerSourceConnections", 10), values[1], Name);
                         break;
                     case (gvt_TCPIPDestination):
-                        globalVariable = new TCPIPDestination(Name, values[0], int.Parse(values[1]), values[2], 5000, 500);
+                        globalVariable = new TCPIPDestination(Name, values[0], int.Parse(values[1]), values[2]);
                         break;
                     case (gvt_EnkeyDestination):
                         globalVariable = new EnkeyDestination(Name, values[0], int.Parse(values[1]), int.Parse(values[2]), int.Parse(values[3]), int.Parse(values[4]), int.Parse(values[5]));

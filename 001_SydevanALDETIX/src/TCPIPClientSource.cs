@@ -151,7 +151,7 @@ namespace Sydevan.ALDETIX
             get
             {
                 // Replies go back over the same TcpClient, using the server's encoding.
-                return new TCPIPDestination(this.Name, tcpClient, serverSource.DataEncoding.WebName, 5000, 500);
+                return new TCPIPDestination(this.Name, tcpClient, serverSource.DataEncoding.WebName);
             }
         }
 
